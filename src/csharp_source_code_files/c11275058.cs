@@ -136,7 +136,8 @@ namespace MifareDLL
                 }
                 c = Convert.ToInt32(p[b]);
                 string sp = c.ToString("x");
-                str[b] = Convert.ToByte(sp);
+                str[b] = Convert.ToByte(sp, 16);
+                sb.Append(sp);
             }
             return sb.ToString();
 
