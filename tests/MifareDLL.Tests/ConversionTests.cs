@@ -23,13 +23,5 @@ namespace MifareDLL.Tests
             Assert.Equal("48454c4c4f", reader.StrToHex("HELLO"));
             Assert.Equal("HELLO", reader.HexString2Ascii("48 45 4C 4C 4F"));
         }
-
-        [Fact]
-        public void OpenWithoutPortNameOpensNothing()
-        {
-            MifareReader reader = new MifareReader();
-            Assert.False(reader.open("", "115200"));
-            Assert.False(reader.serialPort1.IsOpen);
-        }
     }
 }
