@@ -11,7 +11,8 @@ namespace MifareDLL.Tests
 {
     public class PortTests
     {
-        static readonly string Port = Environment.GetEnvironmentVariable("MIFARE_PORT");
+        // The port that the card reader stand-in is linked at
+        internal static readonly string Port = Environment.GetEnvironmentVariable("MIFARE_PORT");
 
         [Fact]
         public void ListsTheSerialPorts()
@@ -36,20 +37,19 @@ namespace MifareDLL.Tests
     // Each test runs on a reader whose port is open
     public class CardTests : IDisposable
     {
-        static readonly string Port = Environment.GetEnvironmentVariable("MIFARE_PORT");
         readonly MifareReader reader = new MifareReader();
         readonly byte[] key;
 
         public CardTests()
         {
-            reader.open(Port, "115200");
+            reader.open(PortTests.Port, "115200");
             MonoDataReceived.Start(reader.serialPort1);
             key = reader.StrToByetArray("FF FF FF FF FF FF".Split(' '), 6);
         }
 
         public void Dispose()
         {
-            reader.close(Port);
+            reader.close(PortTests.Port);
         }
 
         [Fact]
