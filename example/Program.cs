@@ -15,7 +15,7 @@ namespace MifareExample
             MonoDataReceived.Start(reader.serialPort1);
             Console.WriteLine("Card number: " + reader.ByteArrayToHexString(reader.ReadCardNumber()));
 
-            // The key that ReadBlock and WriteBlock log in with
+            // The sector's key, as text for ReadBlock and WriteBlock and as bytes for the value blocks
             string keyText = "FF FF FF FF FF FF";
             byte[] key = reader.StrToByetArray(keyText.Split(' '), 6);
             reader.WriteBlock(4, 0xAA, keyText, "Hello, Mifare!");

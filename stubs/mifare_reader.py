@@ -10,6 +10,8 @@ import tty
 KEY = bytes.fromhex("FFFFFFFFFFFF")
 # The data bytes each command takes, between the command byte and the checksum
 DATA_LENGTH = {0x01: 0, 0x02: 8, 0x03: 1, 0x04: 17, 0x05: 1, 0x06: 5, 0x08: 5, 0x09: 5}
+# The reply to a frame with this command comes with its checksum spoiled, as noise on the line would
+NOISE = 0xEE
 
 
 def xor(data):
@@ -97,7 +99,7 @@ def main():
         else:
             status, reply = card.answer(command, data)
         reply = bytes([0xBD, len(reply) + 3, command, status]) + reply
-        os.write(master, reply + bytes([xor(reply)]))
+        os.write(master, reply + bytes([xor(reply) ^ (0xFF if command == NOISE else 0)]))
 
 
 if __name__ == "__main__":

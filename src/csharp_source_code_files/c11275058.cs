@@ -37,11 +37,14 @@ namespace MifareDLL
         byte[] data1;
         public byte[] iReadBlkuffer = new byte[16];
         public byte[] iReadValbuffer = new byte[4];
-        public int ucStatuFlag = 0;
+        public volatile int ucStatuFlag = 0;
         int gFlag = 0;
         public int iReadBuffLen;
         byte ChkSum;
         byte[] retBytes;
+        // How long a command waits for the reader's reply, in milliseconds
+        const int ReplyTimeout = 1000;
+        System.Diagnostics.Stopwatch replyWait = new System.Diagnostics.Stopwatch();
 
         public SerialPort serialPort1 = new SerialPort();
         private string[] comPortNames;
@@ -136,7 +139,10 @@ namespace MifareDLL
                 }
                 c = Convert.ToInt32(p[b]);
                 string sp = c.ToString("x");
-                str[b] = Convert.ToByte(sp, 16);
+                if (b < str.Length)
+                {
+                    str[b] = Convert.ToByte(sp, 16);
+                }
                 sb.Append(sp);
             }
             return sb.ToString();
@@ -169,7 +175,7 @@ namespace MifareDLL
                 byte[] SegmentArray = new byte[14];
                 string hexOutput = "there";
                 System.Text.Encoding Encoding = System.Text.Encoding.ASCII;
-                byte[] KeyBytes = System.Text.Encoding.UTF8.GetBytes(Keypwd);
+                byte[] KeyBytes = Keypwd.Split(' ').Select(k => Convert.ToByte(k, 16)).ToArray();
 
                 SelectMfCard[0] = 0xBA; //Card Start Ident;  
                 SelectMfCard[1] = 0x02; // Length
@@ -180,7 +186,7 @@ namespace MifareDLL
                 do
                 {
                 }
-                while (ucStatuFlag == 0);
+                while (WaitingForReply(0));
                 if ((buffer[3] != 0))
                 {
                     status = 1;
@@ -199,7 +205,7 @@ namespace MifareDLL
                 LoginSector[4] = (byte)Keytype; // LoginSector Index
                 ChkSum ^= LoginSector[4];
                 int con = 5;
-                foreach (byte SingleByte in retBytes)
+                foreach (byte SingleByte in KeyBytes)
                 {
                     LoginSector[con] = SingleByte;
                     ChkSum ^= LoginSector[con];
@@ -211,7 +217,7 @@ namespace MifareDLL
                 do
                 {
                 }
-                while (ucStatuFlag == 1);
+                while (WaitingForReply(1));
                 if ((buffer[3] != 0x2))
                 {
                     MessageBox.Show("Login Failed");
@@ -234,7 +240,7 @@ namespace MifareDLL
                 do
                 {
                 }
-                while (ucStatuFlag == 2);
+                while (WaitingForReply(2));
                 if ((buffer[3] != 0))
                 {
                     status = 1;
@@ -262,7 +268,7 @@ namespace MifareDLL
         {
             ucStatuFlag = 0;
             System.Array.Clear(buffer, 0, buffer.Length);
-            byte[] KeyBytes = System.Text.Encoding.UTF8.GetBytes(Keypwd);
+            byte[] KeyBytes = Keypwd.Split(' ').Select(k => Convert.ToByte(k, 16)).ToArray();
             if (serialPort1.IsOpen == true)
             {
                 byte[] ValueArray = new byte[22];
@@ -279,7 +285,7 @@ namespace MifareDLL
                 do
                 {
                 }
-                while (ucStatuFlag == 0);
+                while (WaitingForReply(0));
                 if ((buffer[3] != 0))
                 {
                     return buffer;
@@ -297,7 +303,7 @@ namespace MifareDLL
                 LoginSector1[4] = (byte)Keytype; // LoginSector1 Index
                 ChkSum ^= LoginSector1[4];
                 int con = 5;
-                foreach (byte SingleByte in retBytes)
+                foreach (byte SingleByte in KeyBytes)
                 {
                     LoginSector1[con] = SingleByte;
                     ChkSum ^= LoginSector1[con];
@@ -309,7 +315,7 @@ namespace MifareDLL
                 do
                 {
                 }
-                while (ucStatuFlag == 1);
+                while (WaitingForReply(1));
                 if ((buffer[3] != 0x2))
                 {
                     MessageBox.Show("Login Failed");
@@ -338,7 +344,7 @@ namespace MifareDLL
                 do
                 {
                 }
-                while (ucStatuFlag == 2);
+                while (WaitingForReply(2));
                 if ((buffer[3] != 0))
                 {
                     return buffer;
@@ -369,7 +375,7 @@ namespace MifareDLL
             do
             {
             }
-            while (ucStatuFlag == 0);
+            while (WaitingForReply(0));
             if ((buffer[3] != 0))
             {
                 return buffer;
@@ -405,7 +411,7 @@ namespace MifareDLL
                 do
                 {
                 }
-                while (ucStatuFlag == 0);
+                while (WaitingForReply(0));
                 if ((buffer[3] != 0))
                 {
                     return buffer;
@@ -436,7 +442,7 @@ namespace MifareDLL
                 do
                 {
                 }
-                while (ucStatuFlag == 1);
+                while (WaitingForReply(1));
                 if ((buffer[3] != 0x2))
                 {
                     MessageBox.Show("Login Failed");
@@ -466,7 +472,7 @@ namespace MifareDLL
                 do
                 {
                 }
-                while (ucStatuFlag == 2);
+                while (WaitingForReply(2));
                 if ((buffer[3] != 0))
                 {
                     MessageBox.Show("Initialization Failed");
@@ -498,7 +504,7 @@ namespace MifareDLL
             do
             {
             }
-            while (ucStatuFlag == 0);
+            while (WaitingForReply(0));
             if ((buffer[3] != 0))
             {
                 return buffer;
@@ -528,7 +534,7 @@ namespace MifareDLL
             do
             {
             }
-            while (ucStatuFlag == 1);
+            while (WaitingForReply(1));
             if ((buffer[3] != 0x2))
             {
                 MessageBox.Show("Login Failed");
@@ -551,7 +557,7 @@ namespace MifareDLL
             do
             {
             }
-            while (ucStatuFlag == 2);
+            while (WaitingForReply(2));
             if ((buffer[3] != 0x0))
             {
                 MessageBox.Show("Read Value Failed");
@@ -587,7 +593,7 @@ namespace MifareDLL
             do
             {
             }
-            while (ucStatuFlag == 3);
+            while (WaitingForReply(3));
 
             if ((buffer[3] != 0x0))
             {
@@ -614,7 +620,7 @@ namespace MifareDLL
             do
             {
             }
-            while (ucStatuFlag == 0);
+            while (WaitingForReply(0));
             if ((buffer[3] != 0))
             {
                 return buffer;
@@ -645,7 +651,7 @@ namespace MifareDLL
             {
 
             }
-            while (ucStatuFlag == 1);
+            while (WaitingForReply(1));
             if ((buffer[3] != 0x2))
             {
                 MessageBox.Show("Login Failed");
@@ -670,7 +676,7 @@ namespace MifareDLL
             do
             {
             }
-            while (ucStatuFlag == 2);
+            while (WaitingForReply(2));
             if ((buffer[3] != 0))
             {
                 return buffer;
@@ -700,7 +706,7 @@ namespace MifareDLL
             do
             {
             }
-            while (ucStatuFlag == 3);
+            while (WaitingForReply(3));
             if ((buffer[3] != 0))
             {
                 return buffer;
@@ -730,7 +736,7 @@ namespace MifareDLL
             do
             {
             }
-            while (ucStatuFlag == 0);
+            while (WaitingForReply(0));
             if ((buffer[3] != 0))
             {
                 return buffer;
@@ -761,7 +767,7 @@ namespace MifareDLL
             {
 
             }
-            while (ucStatuFlag == 1);
+            while (WaitingForReply(1));
             if ((buffer[3] != 0x2))
             {
                 MessageBox.Show("Login Failed");
@@ -785,7 +791,7 @@ namespace MifareDLL
             do
             {
             }
-            while (ucStatuFlag == 2);
+            while (WaitingForReply(2));
             if ((buffer[3] != 0))
             {
                 return buffer;
@@ -840,11 +846,12 @@ namespace MifareDLL
                         if (ChkSum == buffer[index])
                         {
                             ucStatuFlag += 1;
-                            index = 0;
-                            ucStart = 0;
-                            ibytesread = 0;
-                            return;
                         }
+                        // a frame with a wrong checksum is dropped
+                        index = 0;
+                        ucStart = 0;
+                        ibytesread = 0;
+                        return;
                     }
                     else
                     {
@@ -859,6 +866,27 @@ namespace MifareDLL
                 }
 
             }
+        }
+
+        // True while ucStatuFlag is still flag, that is while the reply to the command sent last has
+        // not come; a reader that has not answered in ReplyTimeout milliseconds is a TimeoutException
+        bool WaitingForReply(int flag)
+        {
+            if (ucStatuFlag != flag)
+            {
+                replyWait.Reset();
+                return false;
+            }
+            if (!replyWait.IsRunning)
+            {
+                replyWait.Start();
+            }
+            else if (replyWait.ElapsedMilliseconds > ReplyTimeout)
+            {
+                replyWait.Reset();
+                throw new TimeoutException("The reader did not answer");
+            }
+            return true;
         }
 
         //Byte array to Hex string conversion

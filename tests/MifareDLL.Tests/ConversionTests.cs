@@ -20,7 +20,8 @@ namespace MifareDLL.Tests
         {
             MifareReader reader = new MifareReader();
             Assert.Equal("48454C4C4F", reader.ConvertStringToHex("HELLO", Encoding.ASCII));
-            Assert.Equal("48454c4c4f", reader.StrToHex("HELLO"));
+            // Text longer than a 16-byte block
+            Assert.Equal("48454c4c4f2c204d696661726520726561646572", reader.StrToHex("HELLO, Mifare reader"));
             Assert.Equal("HELLO", reader.HexString2Ascii("48 45 4C 4C 4F"));
         }
     }

@@ -1,6 +1,8 @@
 using System;
 using System.IO.Ports;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using MifareDLL;
 using Xunit;
 
@@ -44,7 +46,7 @@ namespace MifareDLL.Tests
         {
             reader.open(PortTests.Port, "115200");
             MonoDataReceived.Start(reader.serialPort1);
-            key = reader.StrToByetArray("FF FF FF FF FF FF".Split(' '), 6);
+            key = new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
         }
 
         public void Dispose()
@@ -56,6 +58,18 @@ namespace MifareDLL.Tests
         public void ReadsTheCardNumber()
         {
             Assert.Equal("A1B2C3D4", reader.ByteArrayToHexString(reader.ReadCardNumber()));
+
+            // A reply whose checksum is spoiled on the line is dropped, and the next one is read
+            reader.serialPort1.Write(new byte[] { 0xBA, 0x02, 0xEE, 0x56 }, 0, 4);
+            Thread.Sleep(100);
+            Assert.Equal("A1B2C3D4", reader.ByteArrayToHexString(reader.ReadCardNumber()));
+
+            // A reader whose replies never reach it (no DataReceived is raised for this one) stops waiting
+            MifareReader unanswered = new MifareReader();
+            unanswered.open(PortTests.Port, "115200");
+            Task read = Task.Run(() => unanswered.ReadCardNumber());
+            Assert.IsType<TimeoutException>(Assert.Throws<AggregateException>(() => read.Wait(5000)).InnerException);
+            unanswered.close(PortTests.Port);
         }
 
         [Fact]
