@@ -175,7 +175,7 @@ namespace MifareDLL
                 byte[] SegmentArray = new byte[14];
                 string hexOutput = "there";
                 System.Text.Encoding Encoding = System.Text.Encoding.ASCII;
-                byte[] KeyBytes = Keypwd.Split(' ').Select(k => Convert.ToByte(k, 16)).ToArray();
+                byte[] KeyBytes = StrToByetArray(Keypwd.Split(' '), 6);
 
                 SelectMfCard[0] = 0xBA; //Card Start Ident;  
                 SelectMfCard[1] = 0x02; // Length
@@ -268,7 +268,7 @@ namespace MifareDLL
         {
             ucStatuFlag = 0;
             System.Array.Clear(buffer, 0, buffer.Length);
-            byte[] KeyBytes = Keypwd.Split(' ').Select(k => Convert.ToByte(k, 16)).ToArray();
+            byte[] KeyBytes = StrToByetArray(Keypwd.Split(' '), 6);
             if (serialPort1.IsOpen == true)
             {
                 byte[] ValueArray = new byte[22];

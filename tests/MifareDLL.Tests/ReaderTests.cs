@@ -78,6 +78,8 @@ namespace MifareDLL.Tests
             byte[] text = new byte[16];
             Encoding.ASCII.GetBytes("Written block 4").CopyTo(text, 0);
             Assert.Equal(text, reader.WriteBlock(4, 0xAA, "FF FF FF FF FF FF", "Written block 4"));
+            // Other hex text turned to bytes between the calls leaves ReadBlock the key it is given
+            reader.StrToByetArray("57 72 69 74".Split(' '), 4);
             int status;
             Assert.Equal(text, reader.ReadBlock(4, 0xAA, "FF FF FF FF FF FF", out status));
             Assert.Equal(0, status);
