@@ -169,12 +169,7 @@ namespace MifareDLL
             ucStatuFlag = 0;
             if (serialPort1.IsOpen == true)
             {
-                char[] charValues = null;
-
                 byte[] ValueArray = new byte[20];
-                byte[] SegmentArray = new byte[14];
-                string hexOutput = "there";
-                System.Text.Encoding Encoding = System.Text.Encoding.ASCII;
                 byte[] KeyBytes = StrToByetArray(Keypwd.Split(' '), 6);
 
                 SelectMfCard[0] = 0xBA; //Card Start Ident;  
@@ -272,8 +267,6 @@ namespace MifareDLL
             if (serialPort1.IsOpen == true)
             {
                 byte[] ValueArray = new byte[22];
-                byte[] SegmentArray = new byte[14];
-                System.Text.Encoding Encoding = System.Text.Encoding.ASCII;
                 byte[] SegBytes = System.Text.Encoding.ASCII.GetBytes(Data);
 
                 SelectMfCard1[0] = 0xBA; //Card Start Ident;  
@@ -393,13 +386,9 @@ namespace MifareDLL
         public byte[] InitializeBlock(int BlockAdr, byte[] key, byte[] val, string value)
         {
             ucStatuFlag = 0;
-            byte[] ValueArray = new byte[22];
             if (serialPort1.IsOpen == true)
             {
                 byte[] InitArray = new byte[20];
-                byte[] SegmentArray = new byte[14];
-                string hexOutput = "there";
-                System.Text.Encoding Encoding = System.Text.Encoding.ASCII;
                 byte[] KeyBytes = System.Text.Encoding.ASCII.GetBytes(value);
                 //Select MF card
                 SelectMfCard1[0] = 0xBA; //Card Start Ident;  
@@ -929,7 +918,6 @@ namespace MifareDLL
             {
                 if (rethexString.Length >= (i + 2))
                 {
-                    string v = rethexString.Substring(i, 2);
                     retAsciiString += (Convert.ToChar(Convert.ToUInt32(rethexString.Substring(i, 2), 16))).ToString();
                 }
             }
