@@ -73,9 +73,6 @@ namespace MifareDLL
                     this.serialPort1.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(port_DataReceived);
                 }
             }
-            else
-            {
-            }
             return portstatus;
         }
 
@@ -133,10 +130,6 @@ namespace MifareDLL
             int c = 0;
             for (int b = 0; b < p.Length; b++)
             {
-                if (b > 0)
-                {
-                    sb.Append("");
-                }
                 c = Convert.ToInt32(p[b]);
                 string sp = c.ToString("x");
                 if (b < str.Length)
