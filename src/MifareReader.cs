@@ -10,35 +10,23 @@ namespace MifareDLL
     public class MifareReader
     {
 
-        int sflag = 1;
         public byte[] buffer = new byte[50];
-        byte[] readbuffer = new byte[300];
-        int readbuffercounter = 0;
         int ibytesread = 0;
         byte[] SelectMfCard = new byte[20];
         byte[] SelectMfCard1 = new byte[20];
         byte[] LoginSector = new byte[15];
         byte[] LoginSector1 = new byte[15];
         byte[] str = new byte[16];
-        byte[] ucReadBytes;
         int index;
-        byte CMD_START;
 
         int ucStart;
 
         int ucLength;
 
-        byte ucDataReadFlag;
         int bytes = 0;
-        byte[] writebuffer;
-        string readexist;
-        string x;
-        int CmdDetected = 0;
-        byte[] data1;
         public byte[] iReadBlkuffer = new byte[16];
         public byte[] iReadValbuffer = new byte[4];
         public volatile int ucStatuFlag = 0;
-        int gFlag = 0;
         public int iReadBuffLen;
         byte ChkSum;
         byte[] retBytes;
